@@ -89,3 +89,41 @@ public enum RasVpnStrategy : uint
     IKEv2Only = 7,
     IKEv2withSSTP = 14,
 }
+
+[StructLayout(LayoutKind.Sequential)]
+public struct MRASIPADDR
+{
+    public byte a;
+    public byte b;
+    public byte c;
+    public byte d;
+}
+
+public enum RasConnectionType : uint
+{
+    Phone = 1,
+    Vpn = 2,
+    Direct = 3,
+    Internet = 4,
+    Broadband = 5,
+}
+
+public enum RasEncryptionType : uint
+{
+    None = 0,
+    Require = 1,
+    RequireMax = 2,
+    Optional = 3,
+}
+
+[Flags]
+public enum RASEO : uint
+{
+    None = 0,
+}
+
+[Flags]
+public enum RASEO2 : uint
+{
+    None = 0,
+}

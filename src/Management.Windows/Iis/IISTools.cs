@@ -574,7 +574,7 @@ public static class IISTools
         return normalizedHostName;
     }
 
-    private static string GetAppCmdPath()
+    internal static string GetAppCmdPath()
     {
         return Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.Windows),
@@ -588,7 +588,7 @@ public static class IISTools
         return value.Replace("'", "''");
     }
 
-    private static ProcessResult RunProcess(string fileName, string arguments, bool throwOnError = true)
+    internal static ProcessResult RunProcess(string fileName, string arguments, bool throwOnError = true)
     {
         using (Process process = Process.Start(new ProcessStartInfo
         {
@@ -623,7 +623,7 @@ public static class IISTools
         }
     }
 
-    private sealed class ProcessResult
+    internal sealed class ProcessResult
     {
         public ProcessResult(int exitCode, string standardOutput, string standardError)
         {
