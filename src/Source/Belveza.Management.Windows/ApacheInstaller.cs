@@ -217,7 +217,7 @@ namespace Belveza.Management.Windows
 
         private static string NormalizeApacheUrl(string url)
         {
-            if (Uri.TryCreate(url, UriKind.Absolute, out var uri))
+            if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && !uri.IsFile)
             {
                 return uri.ToString();
             }
