@@ -273,6 +273,7 @@ namespace Belveza.Management.Windows
 
         private static OpenVpnProductInfo? FindOpenVpnProduct()
         {
+            EnsureSupportedPlatform();
             System.Collections.Generic.List<OpenVpnProductInfo> candidates =
                 new System.Collections.Generic.List<OpenVpnProductInfo>();
 
