@@ -13,7 +13,7 @@ namespace Belveza.Management.Windows
 {
     public static class ApacheInstaller
     {
-        private static readonly HttpClient HttpClient = CreateHttpClient();
+        internal static readonly HttpClient HttpClient = CreateHttpClient();
 
         public static ApacheDownloadInfo ParseLatestWindowsZipDownload(string html, string architecture = "Win64")
         {
@@ -225,7 +225,7 @@ namespace Belveza.Management.Windows
             return new Uri(new Uri("https://www.apachelounge.com/"), url).ToString();
         }
 
-        private static void DownloadFile(string downloadUrl, string destinationPath)
+        internal static void DownloadFile(string downloadUrl, string destinationPath)
         {
             using var response = HttpClient.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult();
             response.EnsureSuccessStatusCode();
