@@ -455,10 +455,12 @@ public static class IISTools
             return true;
         }
 
-        string dnsAlternativeName = SafeGetNameInfo(certificate, X509NameType.DnsFromAlternativeName);
-        if (HostNameMatchesPattern(normalizedHostName, dnsAlternativeName))
+        foreach (string dnsAlternativeName in certificate.Extensions.OfType<X509SubjectAlternativeNameExtension>().SelectMany(extension => extension.EnumerateDnsNames()))
         {
-            return true;
+            if (HostNameMatchesPattern(normalizedHostName, dnsAlternativeName))
+            {
+                return true;
+            }
         }
 
         string commonName = ExtractCommonName(certificate.Subject);
@@ -555,7 +557,7 @@ public static class IISTools
             return false;
         }
 
-        return normalizedHostName.Count(character => character == '.') >= certificateNameValue.Count(character => character == '.') - 1;
+        return normalizedHostName.Count(character => character == '.') == certificateNameValue.Count(character => character == '.');
     }
 
     private static string NormalizeHostName(string hostName)
