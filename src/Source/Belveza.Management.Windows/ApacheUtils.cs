@@ -123,6 +123,7 @@ namespace Belveza.Management.Windows
             Directory.CreateDirectory(Path.GetDirectoryName(vhostConfigPath)!);
             File.WriteAllText(vhostConfigPath, BuildVirtualHostBlock(hostName, directoryPath, port));
 
+            EnsureIncludeLine(httpdConfPath, "Listen " + port.ToString(CultureInfo.InvariantCulture));
             EnsureIncludeLine(httpdConfPath, BuildIncludeLine(hostName));
 
             var serviceRestarted = TryRestartMatchingService(apacheRoot);
