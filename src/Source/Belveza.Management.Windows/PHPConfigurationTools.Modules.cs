@@ -7,7 +7,7 @@ using System.Linq;
 namespace Belveza.Management.Windows
 {
     /// <summary>
-    /// Windows-specific PHP extension management helpers.
+    /// Reads and switches PHP extensions in php.ini.
     /// </summary>
     public static partial class PHPConfigurationTools
     {
