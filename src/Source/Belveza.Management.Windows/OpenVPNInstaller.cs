@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -274,8 +275,7 @@ namespace Belveza.Management.Windows
         private static OpenVpnProductInfo? FindOpenVpnProduct()
         {
             EnsureSupportedPlatform();
-            System.Collections.Generic.List<OpenVpnProductInfo> candidates =
-                new System.Collections.Generic.List<OpenVpnProductInfo>();
+            List<OpenVpnProductInfo> candidates = new List<OpenVpnProductInfo>();
 
             string[] registryRoots =
             {
@@ -303,7 +303,7 @@ namespace Belveza.Management.Windows
 
                             string? displayName = productKey.GetValue("DisplayName") as string;
                             if (string.IsNullOrWhiteSpace(displayName) ||
-                                displayName!.IndexOf("OpenVPN", StringComparison.OrdinalIgnoreCase) < 0)
+                                displayName.IndexOf("OpenVPN", StringComparison.OrdinalIgnoreCase) < 0)
                             {
                                 continue;
                             }
@@ -320,9 +320,8 @@ namespace Belveza.Management.Windows
             }
 
             return candidates
-                .OrderByDescending<OpenVpnProductInfo, bool>(
-                    (OpenVpnProductInfo candidate) => candidate.DisplayName.IndexOf("Connect", StringComparison.OrdinalIgnoreCase) >= 0)
-                .ThenByDescending<OpenVpnProductInfo, string>((OpenVpnProductInfo candidate) => candidate.DisplayName)
+                .OrderByDescending(candidate => candidate.DisplayName.IndexOf("Connect", StringComparison.OrdinalIgnoreCase) >= 0)
+                .ThenByDescending(candidate => candidate.DisplayName)
                 .FirstOrDefault();
         }
 

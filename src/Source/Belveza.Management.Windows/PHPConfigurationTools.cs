@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace Belveza.Management.Windows
 {
@@ -56,12 +58,12 @@ namespace Belveza.Management.Windows
             }
 
             string resolvedPhpIniPath = ResolvePhpIniPath(phpIniPath);
-            System.Collections.Generic.List<string> lines = File.ReadAllLines(resolvedPhpIniPath).ToList();
+            List<string> lines = File.ReadAllLines(resolvedPhpIniPath).ToList();
             string newDirective = string.Format(CultureInfo.InvariantCulture, "upload_max_filesize = {0}M", uploadSizeInMegabytes);
 
-            System.Text.RegularExpressions.Regex uploadSizeRegex = new System.Text.RegularExpressions.Regex(
+            Regex uploadSizeRegex = new Regex(
                 @"^\s*;?\s*upload_max_filesize\s*=",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                RegexOptions.IgnoreCase);
 
             for (int index = 0; index < lines.Count; index++)
             {
@@ -99,11 +101,11 @@ namespace Belveza.Management.Windows
             return fullPath;
         }
 
-        private static int FindModuleInsertionIndex(System.Collections.Generic.IReadOnlyList<string> lines)
+        private static int FindModuleInsertionIndex(IReadOnlyList<string> lines)
         {
             for (int index = lines.Count - 1; index >= 0; index--)
             {
-                if (TryParseModuleLine(lines[index], out string moduleName, out _))
+                if (TryParseModuleLine(lines[index], out _, out _))
                 {
                     return index + 1;
                 }
