@@ -357,7 +357,6 @@ public static class IISTools
             store.Open(OpenFlags.ReadOnly);
 
             return store.Certificates
-                .Cast<X509Certificate2>()
                 .Where(certificate => certificate.NotAfter > DateTime.Now)
                 .Where(certificate => certificate.HasPrivateKey)
                 .Where(certificate => CertificateMatchesHostName(certificate, hostName))
