@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 
 namespace Belveza.Management.Windows;
@@ -425,7 +426,7 @@ public static class IISTools
             DateTimeOffset notAfter = notBefore.AddYears(3);
             using (X509Certificate2 generatedCertificate = request.CreateSelfSigned(notBefore, notAfter))
             {
-                X509Certificate2 storedCertificate = new X509Certificate2(
+                using X509Certificate2 storedCertificate = new X509Certificate2(
                     generatedCertificate.Export(X509ContentType.Pfx),
                     string.Empty,
                     X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
@@ -602,8 +603,9 @@ public static class IISTools
         }) ?? throw new InvalidOperationException(
             string.Format(CultureInfo.InvariantCulture, "Failed to start process '{0}'.", fileName)))
         {
+            Task<string> standardErrorTask = process.StandardError.ReadToEndAsync();
             string standardOutput = process.StandardOutput.ReadToEnd();
-            string standardError = process.StandardError.ReadToEnd();
+            string standardError = standardErrorTask.GetAwaiter().GetResult();
             process.WaitForExit();
 
             ProcessResult result = new ProcessResult(process.ExitCode, standardOutput, standardError);

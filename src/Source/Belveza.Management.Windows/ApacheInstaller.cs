@@ -309,8 +309,9 @@ namespace Belveza.Management.Windows
                 CreateNoWindow = true
             }) ?? throw new InvalidOperationException($"Failed to start process '{fileName}'.");
 
+            var standardErrorTask = process.StandardError.ReadToEndAsync();
             var standardOutput = process.StandardOutput.ReadToEnd();
-            var standardError = process.StandardError.ReadToEnd();
+            var standardError = standardErrorTask.GetAwaiter().GetResult();
             process.WaitForExit();
 
             var result = new ProcessResult(process.ExitCode, standardOutput, standardError);
