@@ -647,9 +647,9 @@ public static class IISTools
 
     private static void EnsureSupportedPlatform()
     {
-        if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+        if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {
-            throw new PlatformNotSupportedException("IIS operations are not supported on Linux.");
+            throw new PlatformNotSupportedException("IIS operations are supported only on Windows.");
         }
     }
 }

@@ -120,9 +120,9 @@ public static class LsaSecurityTools
 
     private static void EnsureSupportedPlatform()
     {
-        if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+        if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {
-            throw new PlatformNotSupportedException("LSA security registry operations are not supported on Linux.");
+            throw new PlatformNotSupportedException("LSA security registry operations are supported only on Windows.");
         }
     }
 }

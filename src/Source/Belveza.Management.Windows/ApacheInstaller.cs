@@ -291,9 +291,9 @@ namespace Belveza.Management.Windows
 
         private static void EnsureSupportedPlatform()
         {
-            if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+            if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
-                throw new PlatformNotSupportedException("Apache installation is not supported on Linux.");
+                throw new PlatformNotSupportedException("Apache installation is supported only on Windows.");
             }
         }
 

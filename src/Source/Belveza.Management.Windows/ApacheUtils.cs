@@ -278,9 +278,9 @@ namespace Belveza.Management.Windows
 
         private static void EnsureSupportedPlatform()
         {
-            if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+            if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
-                throw new PlatformNotSupportedException("Apache management is not supported on Linux.");
+                throw new PlatformNotSupportedException("Apache management is supported only on Windows.");
             }
         }
     }

@@ -19,9 +19,9 @@ namespace Belveza.Management.Windows
                 return BuildSysVolUncPath(hostName);
             }
 
-            if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+            if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
-                throw new PlatformNotSupportedException("GetSysVolFolder is not supported on Linux without an explicit host name.");
+                throw new PlatformNotSupportedException("GetSysVolFolder needs an explicit host name outside Windows.");
             }
 
             using var key = Registry.LocalMachine.OpenSubKey(NetlogonParametersRegistryPath, writable: false)

@@ -327,9 +327,9 @@ namespace Belveza.Management.Windows
 
         private static void EnsureSupportedPlatform()
         {
-            if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+            if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
-                throw new PlatformNotSupportedException("OpenVPN installation is not supported on Linux.");
+                throw new PlatformNotSupportedException("OpenVPN installation is supported only on Windows.");
             }
         }
 
