@@ -200,7 +200,7 @@ namespace Belveza.Management.Windows
                     Environment.NewLine + installResult.StandardOutput + Environment.NewLine + installResult.StandardError);
             }
 
-            _ = RunProcess("net", $"start \"{serviceName}\"", throwOnError: false);
+            _ = RunProcess("net", $"start \"{serviceName}\"");
         }
 
         private static string ExtractVersion(string fileName)
