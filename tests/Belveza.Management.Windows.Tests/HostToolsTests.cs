@@ -21,10 +21,10 @@ public class HostToolsTests
     [Fact]
     public void WindowsInstallerExitCodesTellSuccessRebootAndCause()
     {
-        Assert.Equal(new[] { true, true, true, false, false },
-            new[] { 0, 3010, 3011, 1603, 1 }.Select(OpenVPNInstaller.IsSuccessExitCode));
-        Assert.Equal(new[] { false, true, true, false },
-            new[] { 0, 3010, 3011, 1603 }.Select(OpenVPNInstaller.IsRebootRequired));
+        Assert.Equal(new[] { true, true, true, true, false, false },
+            new[] { 0, 1641, 3010, 3011, 1603, 1 }.Select(OpenVPNInstaller.IsSuccessExitCode));
+        Assert.Equal(new[] { false, true, true, true, false },
+            new[] { 0, 1641, 3010, 3011, 1603 }.Select(OpenVPNInstaller.IsRebootRequired));
         Assert.Contains("already in progress", OpenVPNInstaller.DescribeExitCode(1618));
         Assert.Equal("The Windows Installer returned exit code 42.", OpenVPNInstaller.DescribeExitCode(42));
     }

@@ -121,7 +121,7 @@ namespace Belveza.Management.Windows
         /// <returns><see langword="true"/> if the exit code indicates success.</returns>
         public static bool IsSuccessExitCode(int exitCode)
         {
-            return exitCode == 0 || exitCode == 3010 || exitCode == 3011;
+            return exitCode == 0 || exitCode == 1641 || exitCode == 3010 || exitCode == 3011;
         }
 
         /// <summary>
@@ -131,7 +131,7 @@ namespace Belveza.Management.Windows
         /// <returns><see langword="true"/> when a restart is required.</returns>
         public static bool IsRebootRequired(int exitCode)
         {
-            return exitCode == 3010 || exitCode == 3011;
+            return exitCode == 1641 || exitCode == 3010 || exitCode == 3011;
         }
 
         /// <summary>
@@ -148,6 +148,8 @@ namespace Belveza.Management.Windows
                 case 3010:
                 case 3011:
                     return "The installation completed, but a system restart is required.";
+                case 1641:
+                    return "The installation completed, and the installer has started a system restart.";
                 case 1602:
                     return "The installation was canceled by the user.";
                 case 1603:
