@@ -216,15 +216,24 @@ namespace Belveza.Management.Windows
             Directory.CreateDirectory(tempFolder);
             string msiPath = Path.Combine(tempFolder, $"openvpn-connect-{Guid.NewGuid():N}.msi");
 
-            using (HttpResponseMessage response = HttpClient.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult())
+            try
             {
-                response.EnsureSuccessStatusCode();
-
-                using (Stream contentStream = response.Content.ReadAsStreamAsync().GetAwaiter().GetResult())
-                using (FileStream fileStream = File.Create(msiPath))
+                using (HttpResponseMessage response = HttpClient.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult())
                 {
-                    contentStream.CopyTo(fileStream);
+                    response.EnsureSuccessStatusCode();
+
+                    using (Stream contentStream = response.Content.ReadAsStreamAsync().GetAwaiter().GetResult())
+                    using (FileStream fileStream = File.Create(msiPath))
+                    {
+                        contentStream.CopyTo(fileStream);
+                    }
                 }
+            }
+            catch
+            {
+                File.Delete(msiPath);
+                TryCleanupTempFolder();
+                throw;
             }
 
             return msiPath;
