@@ -121,7 +121,7 @@ namespace Belveza.Management.Windows
         /// <returns><see langword="true"/> if the exit code indicates success.</returns>
         public static bool IsSuccessExitCode(int exitCode)
         {
-            return exitCode == 0 || exitCode == 1641 || exitCode == 3010 || exitCode == 3011;
+            return exitCode == 0 || IsRebootRequired(exitCode);
         }
 
         /// <summary>
